@@ -26,9 +26,7 @@ using Neo.Plugin.Ib.Imp.Trading;
 using NeoTwsApi;
 using NeoTwsApi.Enums;
 using NeoTwsApi.EventArgs;
-using NeoTwsApi.Extensions;
 using NLog;
-using RLib.Extensions.ObjectExtensions;
 
 namespace Neo.Plugin.Ib
 {
