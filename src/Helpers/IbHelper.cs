@@ -126,8 +126,7 @@ public static class IbHelper
             case ETimeFrame.Day: return ETimeFrameTws.Day;
             case ETimeFrame.Week: return ETimeFrameTws.Week;
             case ETimeFrame.Month: return ETimeFrameTws.Month;
-            // Min15 maps to the plain Min frame, not to a 15-minute value.
-            case ETimeFrame.Min15: return ETimeFrameTws.Min;
+            case ETimeFrame.Min15: return ETimeFrameTws.Min15;
             case ETimeFrame.Min30: return ETimeFrameTws.Min30;
             case ETimeFrame.Min45: return ETimeFrameTws.Min45;
             case ETimeFrame.Min60: return ETimeFrameTws.Min60;

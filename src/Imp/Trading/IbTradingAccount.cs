@@ -136,10 +136,10 @@ public class IbTradingAccount : TradingAccount, IIbTradingAccount
             case "AccruedCash":
                 AccruedCash = this.AccountDetails.AccruedCash;
                 break;
-            case "InitMargin":
+            case "InitMarginReq":
                 this.InitMargin = this.AccountDetails.InitMarginReq;
                 break;
-            case "MaintainMargin":
+            case "MaintMarginReq":
                 this.MaintainMargin = this.AccountDetails.MaintMarginReq;
                 break;
             case "BuyingPower":
@@ -223,6 +223,10 @@ public class IbTradingAccount : TradingAccount, IIbTradingAccount
             {
                 Positions_.Remove(io);
             }
+        }
+        else
+        {
+            Positions_.Add(new IbPosition(this, e));
         }
 
         base.Logger.Info(e.Dump());
