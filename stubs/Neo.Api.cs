@@ -147,12 +147,10 @@ namespace Neo.Api.Trading
 
         public Order(ITradingAccount account, string id, ISymbol symbol)
         {
-            Account = account;
             Id = id;
             Symbol = symbol;
         }
 
-        public ITradingAccount Account { get; }
         public string Id { get; }
         public ISymbol Symbol { get; }
         public ETradeDirection Direction { get; set; }

@@ -267,11 +267,9 @@ namespace Neo.Common.Trading
 
         public Position(ITradingAccount account, ISymbol symbol)
         {
-            Account = account;
             Symbol = symbol;
         }
 
-        public ITradingAccount Account { get; }
         public ISymbol Symbol { get; }
         public ETradeDirection Direction { get; set; }
         public double Quantity { get; set; }
@@ -282,12 +280,9 @@ namespace Neo.Common.Trading
     {
         public TradeOperationImp(OrderInfo orderInfo, TradeResult result)
         {
-            OrderInfo = orderInfo;
             TradeResult = result;
             IsExecuting = true;
         }
-
-        public OrderInfo OrderInfo { get; }
     }
 
     public class TradeResultImp : TradeResult

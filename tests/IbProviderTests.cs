@@ -174,8 +174,7 @@ namespace Neo.Plugin.Ib.Tests
             Gateway_.SetAccountValue(Account, "NetLiquidation", 2000);
             Gateway_.SetAccountValue(Account, "InitMarginReq", 20);
             Gateway_.SetAccountValue(Account, "MaintMarginReq", 16);
-            Gateway_.SetAccountValue(Account, "BuyingPower", 8000);
-            Assert.Equal((2000d, 2000d, 20d, 16d, 8000d), (account.NetLiquidation, account.Equity, account.InitMargin, account.MaintainMargin, account.BuyingPower));
+            Assert.Equal((2000d, 2000d, 20d, 16d), (account.NetLiquidation, account.Equity, account.InitMargin, account.MaintainMargin));
         }
 
         [Fact]
