@@ -96,8 +96,8 @@ namespace Stubs.Gateway
 
         internal List<Bar> Bars(string symbol, ETimeFrameTws barSize, DateTime start, DateTime end)
         {
-            return Bars_.Where(b => b.Symbol == symbol && b.BarSize == barSize && BarEx.Time(b.Bar) >= start && BarEx.Time(b.Bar) <= end)
-                        .Select(b => b.Bar).ToList();
+            return Bars_.Where(b => b.Symbol == symbol && b.BarSize == barSize).Select(b => b.Bar)
+                        .Where(b => BarEx.Time(b) is var time && time >= start && time <= end).ToList();
         }
 
         public void Quote(string symbol, double bid, double ask, decimal bidSize, decimal askSize)
