@@ -11,6 +11,7 @@ using Neo.Common.Market;
 using Neo.Common.Symbols;
 using Neo.Plugin.Ib.Imp.Trading;
 using NeoTwsApi.Enums;
+using NeoTwsApi.EventArgs;
 using NeoTwsApi.Models;
 using NLog;
 using NLog.Targets;
@@ -189,6 +190,10 @@ namespace Neo.Plugin.Ib.Tests
             Assert.Equal(new[] { market, limit.Order }, account.PendingOrders);
             Assert.Equal((EOrderType.Market, EOrderStatus.Executing, 5d), (market.OrderType, market.Status, market.Remaining));
             Assert.Equal((EOrderType.LimitBuy, ETradeDirection.Sell, 99.5, ETIF.GTC), (limit.Order.OrderType, limit.Order.Direction, limit.Order.Price, limit.Order.Tif));
+
+            Provider_.Disconnect().Wait();
+            operation = account.PlaceOrder(new OrderInfo { Contract = Platform.Contract("AAPL"), Direction = ETradeDirection.Buy, OrderType = EOrderType.Market, Quantity = 1 }, r => limit = r);
+            Assert.Equal((ETradeErrorCode.None, null, false), (limit.ErrorCode, limit.Order, operation.IsExecuting));
         }
 
         [Fact]
@@ -204,6 +209,14 @@ namespace Neo.Plugin.Ib.Tests
             Gateway_.Fill(other.Order.PermId, 20);
             var pending = Assert.Single(account.PendingOrders);
             Assert.Equal((other.Order.PermId.ToString(), EOrderStatus.Executing, 0d), (pending.Id, pending.Status, pending.Filled));
+
+            // The broker may report an execution and its commission before or after the order's status.
+            foreach (var (filled, execId) in new[] { (pending, "early"), (order, "late") })
+            {
+                account.OnUpdateExecutionDetails_(new ExecutionDetailsEventArgs { Execution = new IBApi.Execution { ExecId = execId, PermId = int.Parse(filled.Id) } });
+                account.OnUpdateCommissionReport_(new IBApi.CommissionReport { ExecId = execId, Commission = 1 });
+            }
+            Assert.Equal((1.02, 1.05), (Math.Round(pending.Commission, 9), Math.Round(order.Commission, 9)));
         }
 
         [Fact]
@@ -213,12 +226,14 @@ namespace Neo.Plugin.Ib.Tests
             var aapl = Assert.Single(account.Positions);
             Assert.Equal(("AAPL", ETradeDirection.Long, 100d, 150d), (aapl.Symbol.Contract.Code, aapl.Direction, aapl.Quantity, aapl.AvgPrice));
 
+            Gateway_.SetPosition(Account, Stock("IBM"), 5, 1);
             Gateway_.SetPosition(Account, Stock("AAPL"), -30, 140);
             Assert.Equal((ETradeDirection.Short, 30d, 140d), (aapl.Direction, aapl.Quantity, aapl.AvgPrice));
 
             Gateway_.Fill(int.Parse(Buy(account, "MSFT", 2).Id), 50);
             Gateway_.SetPosition(Account, Stock("AAPL"), 0, 0);
-            var msft = Assert.Single(account.Positions);
+            Assert.Equal(new[] { null, "MSFT" }, account.Positions.Select(p => p.Symbol?.Contract.Code));
+            var msft = account.Positions[1];
             Assert.Equal(("MSFT", ETradeDirection.Long, 2d, 50d), (msft.Symbol.Contract.Code, msft.Direction, msft.Quantity, msft.AvgPrice));
         }
 

@@ -212,7 +212,7 @@ public class IbTradingAccount : TradingAccount, IIbTradingAccount
         var con = e.Contract.ToNeo(this.Provider).SystemWideId;
         // Positions are keyed by the SystemWideId of the converted contract, so ToNeo must give
         // the same id for the same broker contract every time.
-        var io = Positions_.FirstOrDefault(p => p.Symbol.Contract.SystemWideId == con) as IbPosition;
+        var io = Positions_.FirstOrDefault(p => p.Symbol?.Contract.SystemWideId == con) as IbPosition;
         if (io != null)
         {
             io.Update_(e);
@@ -234,9 +234,8 @@ public class IbTradingAccount : TradingAccount, IIbTradingAccount
 
     public void OnUpdateCommissionReport_(CommissionReport e)
     {
-        // Commission reports are looked up only among history orders, by execution id; a report
-        // for an order that is still pending is logged and not applied.
-        var io = HistoryOrders_.OfType<IbOrder>().FirstOrDefault(p => p.Executions.Any(b => b.Execution.ExecId == e.ExecId));
+        // Commission reports are looked up among pending and history orders, by execution id.
+        var io = base.AllOrders.OfType<IbOrder>().FirstOrDefault(p => p.Executions.Any(b => b.Execution.ExecId == e.ExecId));
         if (io != null)
         {
             io.Update_(e);
@@ -247,8 +246,8 @@ public class IbTradingAccount : TradingAccount, IIbTradingAccount
 
     public void OnUpdateExecutionDetails_(ExecutionDetailsEventArgs e)
     {
-        // Executions are applied only to pending orders; ones for unknown PermIds are ignored.
-        var io = PendingOrders.FirstOrDefault(p => p.Id == e.Execution.PermId.ToString()) as IbOrder;
+        // Executions are applied to pending and history orders; ones for unknown PermIds are ignored.
+        var io = base.AllOrders.FirstOrDefault(p => p.Id == e.Execution.PermId.ToString()) as IbOrder;
         io?.Update_(e);
         base.Logger.Info(e.Dump());
     }
@@ -328,7 +327,7 @@ public class IbTradingAccount : TradingAccount, IIbTradingAccount
             foreach (var e in res)
             {
                 var con = e.Contract.ToNeo(this.Provider).SystemWideId;
-                var io = Positions_.FirstOrDefault(p => p.Symbol.Contract.SystemWideId == con) as IbPosition;
+                var io = Positions_.FirstOrDefault(p => p.Symbol?.Contract.SystemWideId == con) as IbPosition;
                 if (io != null)
                 {
                     io.Update_(e);
@@ -360,10 +359,20 @@ public class IbTradingAccount : TradingAccount, IIbTradingAccount
         {
             var tradeOperation = arg as TradeOperationImp;
 
-            IbOrder o;
+            IbOrder o = null;
             // The reply may arrive after an open-order event already added this PermId, so it is
             // looked up before adding to avoid a duplicate.
-            var oe = await IbClient.PlaceOrderAsync(orderInfo.Contract.ToIb(), orderInfo.ToIb());
+            OpenOrderEventArgs oe = null;
+            try
+            {
+                oe = await IbClient.PlaceOrderAsync(orderInfo.Contract.ToIb(), orderInfo.ToIb());
+            }
+            catch (Exception ex)
+            {
+                // A failed, timed-out or cancelled placement is logged and called back without Done.
+                base.Logger.Error(ex.ToString());
+            }
+            if (oe != null)
             {
                 o = PendingOrders.FirstOrDefault(p => p.Id == oe.Order.PermId.ToString()) as IbOrder;
                 if (o != null)
@@ -376,7 +385,7 @@ public class IbTradingAccount : TradingAccount, IIbTradingAccount
                     PendingOrders_.Add(o);
                 }
             }
-            (tradeOperation.TradeResult as TradeResultImp).ErrorCode = ETradeErrorCode.Done;
+            (tradeOperation.TradeResult as TradeResultImp).ErrorCode = o != null ? ETradeErrorCode.Done : ETradeErrorCode.None;
             (tradeOperation.TradeResult as TradeResultImp).Order = o;
             tradeOperation.IsExecuting = false;
             callback?.Invoke(tradeOperation.TradeResult);
