@@ -209,19 +209,19 @@ public class IbTradingAccount : TradingAccount, IIbTradingAccount
 
     public void OnUpdatePositionStatus_(PositionStatusEventArgs e)
     {
-        var con = e.Contract.ToNeo(this.Provider).SystemWideId;
+        var id = e.Contract.ToNeo(this.Provider).SystemWideId;
         // Positions are keyed by the SystemWideId of the converted contract, so ToNeo must give
         // the same id for the same broker contract every time.
-        var io = Positions_.FirstOrDefault(p => p.Symbol?.Contract.SystemWideId == con) as IbPosition;
-        if (io != null)
+        var position = Positions_.FirstOrDefault(p => p.Symbol?.Contract.SystemWideId == id) as IbPosition;
+        if (position != null)
         {
-            io.Update_(e);
+            position.Update_(e);
 
             // A position whose quantity reaches zero, within 1e-6 to absorb floating error, is
             // dropped from the list.
-            if (DoubleEx.NearlyEqual(io.Quantity, 0, 1e-6))
+            if (DoubleEx.NearlyEqual(position.Quantity, 0, 1e-6))
             {
-                Positions_.Remove(io);
+                Positions_.Remove(position);
             }
         }
         else
@@ -326,11 +326,11 @@ public class IbTradingAccount : TradingAccount, IIbTradingAccount
             var res = await IbClient.ReqPositions();
             foreach (var e in res)
             {
-                var con = e.Contract.ToNeo(this.Provider).SystemWideId;
-                var io = Positions_.FirstOrDefault(p => p.Symbol?.Contract.SystemWideId == con) as IbPosition;
-                if (io != null)
+                var id = e.Contract.ToNeo(this.Provider).SystemWideId;
+                var position = Positions_.FirstOrDefault(p => p.Symbol?.Contract.SystemWideId == id) as IbPosition;
+                if (position != null)
                 {
-                    io.Update_(e);
+                    position.Update_(e);
                 }
                 else
                 {
