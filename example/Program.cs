@@ -23,7 +23,7 @@ namespace Neo.Plugin.Ib.Example
 {
     /// <summary>
     /// Does the platform's part and the broker's: loads the plug-in against the gateway stand-in and runs
-    /// each job in turn, printing what comes back.
+    /// each feature in turn, printing what comes back.
     /// </summary>
     internal static class Program
     {

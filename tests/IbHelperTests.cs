@@ -10,7 +10,7 @@ using Contract = IBApi.Contract;
 namespace Neo.Plugin.Ib.Tests
 {
     /// <summary>
-    /// The conversions that every job passes through.
+    /// The conversions that every request and report passes through.
     /// </summary>
     public class IbHelperTests
     {

@@ -54,7 +54,7 @@ namespace Neo.Plugin.Ib.Tests
     }
 
     /// <summary>
-    /// One test a job of the plug-in, against the gateway stand-in at the provider's default address.
+    /// One test for each feature of the plug-in, against the gateway stand-in at the provider's default address.
     /// </summary>
     public class IbProviderTests : IDisposable
     {
